@@ -73,7 +73,7 @@ namespace Java.Assembler
         public static string GetClassName(string fileName)
         {
             // The stream is closed in the finally block even when parsing throws.
-            Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+            Stream stream = new System.IO.FileStream(fileName, FileMode.Open, FileAccess.Read);
             try
             {
                 Dictionary<int, long> cp = new Dictionary<int, long>();

@@ -603,7 +603,7 @@ namespace JavaUtils.Trace
       string WordListFile,
       string libraryMapFile)
     {
-      JavaUtils.Trace.Progress.Open();
+      JavaUtils.Progress.Open();
 
       // The log is read twice: once to count lines and fill the preview, then again for parsing.
       // The reader is recreated between passes.
@@ -633,8 +633,8 @@ namespace JavaUtils.Trace
         List<string> preview = new List<string>();
 
         lineCount = 0;
-        JavaUtils.Trace.Progress.Write("Scan log");
-        JavaUtils.Trace.Progress.SetRange(StreamPositionAsProgressValue(logFile.BaseStream.Length));
+        JavaUtils.Progress.Write("Scan log");
+        JavaUtils.Progress.SetRange(StreamPositionAsProgressValue(logFile.BaseStream.Length));
         while ((line = logFile.ReadLine()) != null)
         {
           // The preview keeps the first 512 / 50 = 10 lines for choosing a normalizer.
@@ -642,7 +642,7 @@ namespace JavaUtils.Trace
             preview.Add(line);
 
           if ((lineCount & 65535) == 0)
-            JavaUtils.Trace.Progress.Step(StreamPositionAsProgressValue(logFile.BaseStream.Position));
+            JavaUtils.Progress.Step(StreamPositionAsProgressValue(logFile.BaseStream.Position));
           lineCount++;
         }
         logFile.Dispose();
@@ -650,13 +650,13 @@ namespace JavaUtils.Trace
 
         normalLog.Capacity = lineCount;
 
-        JavaUtils.Trace.Progress.StepAll();
+        JavaUtils.Progress.StepAll();
         LogNormalizer converter = CreateNormalizer(logFileName, preview);
 
         normalLog.UseRelativeTime = converter.UseRelativeTime;
 
-        JavaUtils.Trace.Progress.Write("Build table");
-        JavaUtils.Trace.Progress.SetRange(lineCount);
+        JavaUtils.Progress.Write("Build table");
+        JavaUtils.Progress.SetRange(lineCount);
         bool simplifiedLog = (outputFormat == OutputFormats.Log) || (outputFormat == OutputFormats.PlainLog);
         int result;
         if (simplifiedLog)
@@ -681,7 +681,7 @@ namespace JavaUtils.Trace
           line = converter.Translate(line);
 
           if ((lineNo & 255) == 0)
-            JavaUtils.Trace.Progress.Step(lineNo);
+            JavaUtils.Progress.Step(lineNo);
           lineNo++;
           line = line.Trim();
           if (line == "")
@@ -848,18 +848,18 @@ namespace JavaUtils.Trace
             catch (Exception E)
             { throw new Exception(string.Format("At line {0}: {1}", lineNo, E.Message)); }
         } // while
-        JavaUtils.Trace.Progress.StepAll();
+        JavaUtils.Progress.StepAll();
         // Compare logs are written during the scan, so nothing after this point applies to them.
         if (simplifiedLog)
         {
           LogClose();
           return;
         }
-        JavaUtils.Trace.Progress.Write("Calculate summaries");
+        JavaUtils.Progress.Write("Calculate summaries");
         log.Close();
 
         // format the table
-        JavaUtils.Trace.Progress.Write("Format data table");
+        JavaUtils.Progress.Write("Format data table");
 
         DataTable xlsTable = new DataTable();
         bool tempCsvExport = false;
@@ -876,11 +876,11 @@ namespace JavaUtils.Trace
           for (int i = 0; i < log.Count; i++)
             linksSet[i] = new FlowLinks(log[i].ID, anyFlow);
 
-          JavaUtils.Trace.Progress.SetRange(normalLog.Count);
+          JavaUtils.Progress.SetRange(normalLog.Count);
           for (int i = 0; i < normalLog.Count; i++)
           {
             if ((i & 255) == 0)
-              JavaUtils.Trace.Progress.Step(i);
+              JavaUtils.Progress.Step(i);
 
             LogEntry entry = normalLog[i];
             int threadIndex = log.IndexOf(entry.Column);
@@ -898,7 +898,7 @@ namespace JavaUtils.Trace
               case LogEntry.Kind.Message:
                 // Messages that may name a method are recorded as a zero-length call, a push
                 // followed at once by a pop.
-                if (entry.ContainsMethodName != JavaUtils.Trace.Log.Predicate.State.Unknown)
+                if (entry.ContainsMethodName != LogEntry.MethodName.None)
                 {
                   flow.Push(ref entry);
                   flow.Pop();
@@ -906,9 +906,9 @@ namespace JavaUtils.Trace
                 break;
             }
           }
-          JavaUtils.Trace.Progress.StepAll();
+          JavaUtils.Progress.StepAll();
 
-          JavaUtils.Trace.Progress.Write("Save report");
+          JavaUtils.Progress.Write("Save report");
 
           /* format from-to link files */
           int nodeOffset = 0;
@@ -925,7 +925,7 @@ namespace JavaUtils.Trace
           }
           
           /* write graphs */   
-          JavaUtils.Trace.Progress.SetRange(progressCount);
+          JavaUtils.Progress.SetRange(progressCount);
           string targetFileName = dataFileName;
           // The extension is removed so every graph file name derives from the same base.
           dataFileName = Path.ChangeExtension(dataFileName, null);
@@ -1021,7 +1021,7 @@ namespace JavaUtils.Trace
 
           try
           {
-            JavaUtils.Trace.Progress.SetRange(normalLog.Count);
+            JavaUtils.Progress.SetRange(normalLog.Count);
             DataRow xlsRow = xlsTable.NewRow();
             // This is a snapshot of an all-empty row, used to reset the reused row before each
             // fill.
@@ -1029,7 +1029,7 @@ namespace JavaUtils.Trace
             for (int i = 0; i < normalLog.Count; i++)
             {
               if ((i & 4095) == 0)
-                JavaUtils.Trace.Progress.Step(i);
+                JavaUtils.Progress.Step(i);
 
               LogEntry entry = normalLog[i];
 
@@ -1142,7 +1142,7 @@ namespace JavaUtils.Trace
 
                 case LogEntry.Kind.Message:
                   string messageValue = entry.Value;
-                  if (entry.ContainsMethodName != JavaUtils.Trace.Log.Predicate.State.Unknown)
+                  if (entry.ContainsMethodName != LogEntry.MethodName.None)
                     messageValue = value;
                   if (entry.Level >= 0)
                   {
@@ -1184,7 +1184,7 @@ namespace JavaUtils.Trace
                   col.MaxLength = Math.Max(col.MaxLength, xlsRow[c].ToString().Length);
               }
             } // foreach row
-            JavaUtils.Trace.Progress.StepAll();
+            JavaUtils.Progress.StepAll();
           }
           finally
           {
@@ -1199,12 +1199,12 @@ namespace JavaUtils.Trace
 
         try
         {
-          JavaUtils.Trace.Progress.StepAll();
+          JavaUtils.Progress.StepAll();
 
           if (!destinationReady)
           {
-            JavaUtils.Trace.Progress.Write("Save changes");
-            SingleProgress progressHolder = JavaUtils.Trace.Progress.CreateObserver();
+            JavaUtils.Progress.Write("Save changes");
+            SingleProgress progressHolder = JavaUtils.Progress.CreateObserver();
             // The threshold value is passed as is to the progress observer.
             progressHolder.Treshold = 105;
 
@@ -1273,7 +1273,7 @@ namespace JavaUtils.Trace
         logFile.Dispose();
       }
 
-      JavaUtils.Trace.Progress.Close();
+      JavaUtils.Progress.Close();
     } // Execute
   }
 }

@@ -750,7 +750,7 @@ namespace JavaUtils.Trace
                   }
                   else if (stream[at].Name == "PUTSTATIC" || stream[at].Name == "PUTFIELD")
                   {
-                    Instruction instruction = stream[at] as Instruction;
+                    Instruction instruction = stream[at];
                     string dataType = instruction["desc"];
 
                     // Field writes are logged only when values are logged and the field type has a
@@ -791,7 +791,7 @@ namespace JavaUtils.Trace
                   }
                   else if (stream[at].Name.StartsWith("INVOKE"))
                   {
-                    Instruction instruction = stream[at] as Instruction;
+                    Instruction instruction = stream[at];
                     XRefNode target = dictionary.Find(
                       instruction["owner"],
                       instruction["name"],

@@ -71,7 +71,7 @@ namespace JavaUtils.Trace
           className = descriptor.Class.ConvertTo(DescriptorLanguage.Java);
           name = descriptor.Name;
 
-          MethodSignature method = new MethodSignature(
+          Java.Assembler.MethodSignature method = new Java.Assembler.MethodSignature(
             item.Value,
             DescriptorLanguage.Java
           );

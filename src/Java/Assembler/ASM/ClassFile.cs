@@ -710,8 +710,8 @@ namespace Java.Assembler.ASM
 
         /// <summary>
         /// Collapses empty elements "&lt;x&gt;&lt;/x&gt;" to "&lt;x/&gt;" and "&lt;x /&gt;" to
-        /// "&lt;x/&gt;", line by line. Splitting on CRLF relies on the XmlWriter default line
-        /// ending.
+        /// "&lt;x/&gt;", line by line. Splitting on CRLF relies on ToString setting the writer's
+        /// NewLineChars to CRLF.
         /// </summary>
         private static string RemoveEndTags(string lines)
         {
@@ -757,6 +757,7 @@ namespace Java.Assembler.ASM
             settings.OmitXmlDeclaration = true;
             settings.Indent = true;
             settings.Encoding = Encoding.Unicode;
+            settings.NewLineChars = "\r\n";
             XmlWriter writer = XmlWriter.Create(result, settings);
             try
             {

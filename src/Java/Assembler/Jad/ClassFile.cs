@@ -610,7 +610,8 @@ namespace Java.Assembler.Jad
             {
                 base.Add(code);
 
-                int i = code.IndexOf("\r\n");
+                string newLine = Environment.NewLine;
+                int i = code.IndexOf(newLine);
                 if (i < 0)
                 {
                     AssociateDescriptor(code, Count - 1);
@@ -620,11 +621,11 @@ namespace Java.Assembler.Jad
                     string s = code.Substring(0, i);
                     while (s.Contains("(") && !(s.EndsWith(")") || s.EndsWith(");")))
                     {
-                        // Lines are expected to be split by "\r\n", which is what
-                        // StringBuilder.AppendLine writes on Windows.
-                        int j = code.IndexOf("\r\n", i + 2);
+                        // Lines are split by Environment.NewLine, which is what
+                        // StringBuilder.AppendLine writes.
+                        int j = code.IndexOf(newLine, i + newLine.Length);
                         if (j < 0) throw new ArgumentException();
-                        s += " " + code.Substring(i + 2, j - (i + 2));
+                        s += " " + code.Substring(i + newLine.Length, j - (i + newLine.Length));
                         i = j;
                     }
                     AssociateDescriptor(s, Count - 1);

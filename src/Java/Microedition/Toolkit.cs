@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+
+namespace Java.Microedition
+{
+    public class Toolkit
+    {
+        /// <summary>
+        /// Runs the toolkit's preverify.exe on one class of an unpacked archive, with the root of
+        /// the class file ahead of classPath, and copies the preverified class over the class file.
+        /// </summary>
+        public static void Preverify(string archiveName, string className, string classFileName, string classPath)
+        {
+            string root = Path.GetDirectoryName(Path.GetFullPath(classFileName));
+            for (int i = className.Split('.').Length; i > 1; i--)
+                root = Path.GetDirectoryName(root);
+            if (!string.IsNullOrEmpty(classPath))
+                root += Path.PathSeparator + classPath;
+
+            string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(output);
+            try
+            {
+                using (System.Diagnostics.Process preverify = new System.Diagnostics.Process())
+                {
+                    preverify.StartInfo.FileName = Configuration.GetFullPath("preverify.exe");
+                    preverify.StartInfo.Arguments = string.Format("-classpath \"{0}\" -d \"{1}\" {2}", root, output, className);
+                    preverify.StartInfo.RedirectStandardOutput = true;
+                    preverify.StartInfo.RedirectStandardError = true;
+                    preverify.StartInfo.UseShellExecute = false;
+                    preverify.StartInfo.CreateNoWindow = true;
+                    preverify.Start();
+                    System.Threading.Tasks.Task<string> text = preverify.StandardOutput.ReadToEndAsync();
+                    string errorText = preverify.StandardError.ReadToEnd();
+                    preverify.WaitForExit();
+                    string result = Path.Combine(output, className.Replace('.', Path.DirectorySeparatorChar) + ".class");
+                    if (!File.Exists(result))
+                        throw new Exception(archiveName + ": " + className + "\n" + text.Result + errorText);
+                    File.Copy(result, classFileName, true);
+                }
+            }
+            finally
+            {
+                Directory.Delete(output, true);
+            }
+        }
+    }
+}
