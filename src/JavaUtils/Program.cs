@@ -138,8 +138,7 @@ namespace JavaUtils
                         string words = Get(switches, "-words", null);
                         bool traced = Encoder.Trace(args[1], switches.ContainsKey("-external"), switches.ContainsKey("-internal"),
                             switches.ContainsKey("-sync"), switches.ContainsKey("-values"),
-                            filterFile == null ? new Filter() : new Filter(Path.GetFullPath(filterFile)),
-                            words != null, words == null ? null : Path.GetFullPath(words));
+                            filterFile == null ? new Filter() : new Filter(filterFile), words != null, words);
                         if (!traced)
                             Console.WriteLine(args[1] + " is already traced");
                     }
