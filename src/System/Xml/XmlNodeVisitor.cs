@@ -27,20 +27,19 @@ namespace System.Xml
 			if (node.ParentNode == null && node.NodeType != XmlNodeType.Document)
 				return;
 			if (node.Attributes != null)
-				foreach (XmlAttribute attribute in new List<XmlAttribute>(EnumerateAttributes(node)))
+			{
+				List<XmlAttribute> attributes = new List<XmlAttribute>();
+				foreach (XmlAttribute attribute in node.Attributes)
+					attributes.Add(attribute);
+				foreach (XmlAttribute attribute in attributes)
 					Visit(node, attribute);
+			}
 			List<XmlNode> children = new List<XmlNode>();
 			foreach (XmlNode child in node.ChildNodes)
 				children.Add(child);
 			foreach (XmlNode child in children)
 				Walk(child);
 			EndVisit(node);
-		}
-
-		private static IEnumerable<XmlAttribute> EnumerateAttributes(XmlNode node)
-		{
-			foreach (XmlAttribute attribute in node.Attributes)
-				yield return attribute;
 		}
 	}
 }
