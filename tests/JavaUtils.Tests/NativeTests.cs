@@ -50,7 +50,6 @@ namespace JavaUtils.Tests
         [Fact]
         public void NativeCallsDecodeWithAddressesResolvedThroughTheModuleMap()
         {
-            string ini = Java.Configuration.GetFullPath("JavaUtils.ini");
             using (TempFolder folder = new TempFolder())
             {
                 File.WriteAllBytes(folder["module.dll"], PeFile());
@@ -62,25 +61,18 @@ namespace JavaUtils.Tests
                     "1f7:Thread-2!EXIT Other::go\n" +
                     "1f8:Thread-2!EXIT Ns::Cls::work\n" +
                     "1f9:Thread-1!EXIT Ns::Cls::run\n");
-                File.WriteAllText(ini, "[FreeStyleParser.Rules]\nenter=Prefix,ENTER ,EXIT \n");
-                try
-                {
-                    string program = Java.Configuration.GetFullPath("JavaUtils");
-                    JavaProgram.Run(program, "decode native.log out.csv -map modules.txt", folder.Path);
-                    string table = File.ReadAllText(folder["out.csv"]);
-                    Assert.Contains("\"(\"\"module.dll!Ns::Cls::run\"\")\",>Ns::Cls::run,JThread1,  ┌ Ns::Cls::run,", table);
-                    Assert.Contains("\"(\"\"module.dll!@1020\"\")\",>Ns::Cls::work,JThread2,", table);
-                    Assert.Contains("(@0x00400000),>Other::go,JThread2,", table);
-                    Assert.Contains(",<Ns::Cls::run,JThread1,  └ Ns::Cls::run,", table);
-                    Assert.Contains("(@0x00400000),<Other::go,JThread2,", table);
+                // The parser rules come from the JavaUtils.ini that ships beside the program.
+                string program = Java.Configuration.GetFullPath("JavaUtils");
+                JavaProgram.Run(program, "decode native.log out.csv -map modules.txt", folder.Path);
+                string table = File.ReadAllText(folder["out.csv"]);
+                Assert.Contains("\"(\"\"module.dll!Ns::Cls::run\"\")\",>Ns::Cls::run,JThread1,  ┌ Ns::Cls::run,", table);
+                Assert.Contains("\"(\"\"module.dll!@1020\"\")\",>Ns::Cls::work,JThread2,", table);
+                Assert.Contains("(@0x00400000),>Other::go,JThread2,", table);
+                Assert.Contains(",<Ns::Cls::run,JThread1,  └ Ns::Cls::run,", table);
+                Assert.Contains("(@0x00400000),<Other::go,JThread2,", table);
 
-                    JavaProgram.Run(program, "decode native.log out.xls -filter -map modules.txt", folder.Path);
-                    Assert.Contains("&lt;native&gt;.Ns.Cls", File.ReadAllText(folder["out-classes.graphml"]));
-                }
-                finally
-                {
-                    File.Delete(ini);
-                }
+                JavaProgram.Run(program, "decode native.log out.xls -filter -map modules.txt", folder.Path);
+                Assert.Contains("&lt;native&gt;.Ns.Cls", File.ReadAllText(folder["out-classes.graphml"]));
             }
         }
 
@@ -88,6 +80,7 @@ namespace JavaUtils.Tests
         public void InstallerLogLinesAreParsedOnlyWhenListedAsSingleThreaded()
         {
             string ini = Java.Configuration.GetFullPath("JavaUtils.ini");
+            string shipped = File.ReadAllText(ini);
             using (TempFolder folder = new TempFolder())
             {
                 string text = "2024-01-01\t10:00:00\tENTER Setup::run\n2024-01-01\t10:00:01\tEXIT Setup::run\n";
@@ -103,7 +96,7 @@ namespace JavaUtils.Tests
                 }
                 finally
                 {
-                    File.Delete(ini);
+                    File.WriteAllText(ini, shipped);
                 }
             }
         }

@@ -5,7 +5,7 @@ using Xunit;
 namespace JavaUtils.Tests
 {
     /// <summary>
-    /// Preverifying a MIDlet suite through its .jad, and how a .jad names its jar.
+    /// Preverifying a MIDlet suite through its .jad and a lone class file, and how a .jad names its jar.
     /// </summary>
     public class PreverifyTests
     {
@@ -24,6 +24,11 @@ namespace JavaUtils.Tests
                 JavaProgram.Run("jar", "xf app.jar", folder.Path);
                 Assert.Contains("StackMap:", JavaProgram.Run("javap", "-v demo/Hello.class", folder.Path));
                 Assert.Equal(File.ReadAllBytes(folder["classes/demo/Greeter.class"]), File.ReadAllBytes(folder["demo/Greeter.class"]));
+
+                // A lone class file does not sit under its package path.
+                File.Copy(folder["classes/demo/Hello.class"], folder["lone.class"]);
+                Commands.Preverify(folder["lone.class"]);
+                Assert.Contains("StackMap:", JavaProgram.Run("javap", "-v lone.class", folder.Path));
             }
         }
 

@@ -11,16 +11,28 @@ namespace Java.Microedition
         /// </summary>
         public static void Preverify(string archiveName, string className, string classFileName, string classPath)
         {
-            string root = Path.GetDirectoryName(Path.GetFullPath(classFileName));
-            for (int i = className.Split('.').Length; i > 1; i--)
-                root = Path.GetDirectoryName(root);
-            if (!string.IsNullOrEmpty(classPath))
-                root += Path.PathSeparator + classPath;
-
+            string fileName = Path.GetFullPath(classFileName);
+            string packageFileName = className.Replace('.', Path.DirectorySeparatorChar) + ".class";
+            string root = Path.GetDirectoryName(fileName);
             string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(output);
             try
             {
+                if (fileName.EndsWith(Path.DirectorySeparatorChar + packageFileName))
+                    for (int i = className.Split('.').Length; i > 1; i--)
+                        root = Path.GetDirectoryName(root);
+                else
+                {
+                    // A lone class file does not sit under its package path: preverify a copy that
+                    // does, ahead of the archive's own root.
+                    string source = output + ".in";
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, packageFileName)));
+                    File.Copy(fileName, Path.Combine(source, packageFileName));
+                    root = source + Path.PathSeparator + root;
+                }
+                if (!string.IsNullOrEmpty(classPath))
+                    root += Path.PathSeparator + classPath;
+
                 using (System.Diagnostics.Process preverify = new System.Diagnostics.Process())
                 {
                     preverify.StartInfo.FileName = Configuration.GetFullPath("preverify.exe");
@@ -33,7 +45,7 @@ namespace Java.Microedition
                     System.Threading.Tasks.Task<string> text = preverify.StandardOutput.ReadToEndAsync();
                     string errorText = preverify.StandardError.ReadToEnd();
                     preverify.WaitForExit();
-                    string result = Path.Combine(output, className.Replace('.', Path.DirectorySeparatorChar) + ".class");
+                    string result = Path.Combine(output, packageFileName);
                     if (!File.Exists(result))
                         throw new Exception(archiveName + ": " + className + "\n" + text.Result + errorText);
                     File.Copy(result, classFileName, true);
@@ -42,6 +54,8 @@ namespace Java.Microedition
             finally
             {
                 Directory.Delete(output, true);
+                if (Directory.Exists(output + ".in"))
+                    Directory.Delete(output + ".in", true);
             }
         }
     }
