@@ -15,6 +15,7 @@ namespace Java.Microedition
             string packageFileName = className.Replace('.', Path.DirectorySeparatorChar) + ".class";
             string root = Path.GetDirectoryName(fileName);
             string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string source = output + ".in";
             Directory.CreateDirectory(output);
             try
             {
@@ -25,7 +26,6 @@ namespace Java.Microedition
                 {
                     // A lone class file does not sit under its package path: preverify a copy that
                     // does, ahead of the archive's own root.
-                    string source = output + ".in";
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, packageFileName)));
                     File.Copy(fileName, Path.Combine(source, packageFileName));
                     root = source + Path.PathSeparator + root;
@@ -54,8 +54,8 @@ namespace Java.Microedition
             finally
             {
                 Directory.Delete(output, true);
-                if (Directory.Exists(output + ".in"))
-                    Directory.Delete(output + ".in", true);
+                if (Directory.Exists(source))
+                    Directory.Delete(source, true);
             }
         }
     }
