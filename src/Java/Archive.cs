@@ -180,7 +180,19 @@ namespace Java
                     // folder before copying back and files deleted from the copy disappear from
                     // the source too.
                     _fullFolderMirrored = true;
-                    CopyFolder(_archiveFile, _handle.Folder, false);
+                    try
+                    {
+                        CopyFolder(_archiveFile, _handle.Folder, false);
+                    }
+                    catch (Exception)
+                    {
+                        // A failed copy leaves no object to dispose; dropping the handle here
+                        // keeps the finalizer from clearing the source and copying the partial
+                        // mirror back.
+                        ((IDisposable)_handle).Dispose();
+                        _handle = null;
+                        throw;
+                    }
                 }
                 return;
             }
@@ -234,12 +246,18 @@ namespace Java
                 // Passing ReadOnly on lets a caller set it after a failure to make the handle drop
                 // its changes instead of saving them.
                 _handle.ReadOnly = ReadOnly;
-                if (!ReadOnly && _mirrorFolder)
+                try
                 {
-                    CopyFolder(_handle.Folder, _archiveFile, _fullFolderMirrored);
+                    if (!ReadOnly && _mirrorFolder)
+                    {
+                        CopyFolder(_handle.Folder, _archiveFile, _fullFolderMirrored);
+                    }
                 }
-                ((IDisposable)_handle).Dispose();
-                _handle = null;
+                finally
+                {
+                    ((IDisposable)_handle).Dispose();
+                    _handle = null;
+                }
             }
         }
 

@@ -132,6 +132,8 @@ namespace JavaUtils.Tests
             Assert.Equal("a.AB", file.Root.SelectSingleNode("class/method/code/NEW/@desc").Value);
             Assert.Equal("b.C", file.Root.SelectSingleNode("class/method/code/CHECKCAST/@desc").Value);
             Assert.DoesNotContain("></", file.ToString());
+            string classes = new Java.Assembler.ASM.ClassFile("<classes><class name=\"a.A\"/><class name=\"a.B\"/></classes>").ToString(true);
+            Assert.Equal("<class name=\"a.A\"/>\n<class name=\"a.B\"/>\n", classes.Replace("\r", ""));
         }
 
         [Fact]

@@ -47,10 +47,31 @@ namespace JavaUtils.Tests
         {
             using (TempFolder folder = new TempFolder())
             {
-                JavaProgram.Compile(folder, "app.jar", "demo/Helper.java", JavaProgram.Helper);
+                string classes = JavaProgram.Compile(folder, "app.jar", "demo/Helper.java", JavaProgram.Helper);
                 byte[] before = File.ReadAllBytes(folder["app.jar"]);
                 Assert.ThrowsAny<Exception>(() => Commands.Preverify(folder["app.jar"], "/no/such/library.jar"));
                 Assert.Equal(before, File.ReadAllBytes(folder["app.jar"]));
+
+                // A file of the folder that another handle holds cannot be copied.
+                using (FileStream held = new FileStream(Path.Combine(classes, "held.txt"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                {
+                    Assert.ThrowsAny<Exception>(() => Commands.Preverify(classes));
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
+                Assert.True(File.Exists(Path.Combine(classes, "held.txt")));
+            }
+        }
+
+        [Fact]
+        public void ClassWithALambdaIsNamedAndPreverified()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                JavaProgram.Compile(folder, "app.jar", "demo/Lambda.java",
+                    "package demo;\npublic class Lambda { public static void main(String[] a) { Runnable r = () -> System.out.println(\"run\"); r.run(); } }\n");
+                Commands.Preverify(folder["app.jar"]);
+                Assert.Equal("run\n", JavaProgram.Run("java", "-cp app.jar demo.Lambda", folder.Path));
             }
         }
 

@@ -2,6 +2,7 @@ using System.Data;
 using System.IO;
 using JavaUtils.Assembler;
 using JavaUtils.Trace;
+using JavaUtils.Trace.Native;
 using Xunit;
 
 namespace JavaUtils.Tests
@@ -128,6 +129,30 @@ namespace JavaUtils.Tests
             Assert.Equal(0, log[4].Level);
             Assert.Equal(0, log.FindPairFor(4));
             Assert.Throws<System.InvalidOperationException>(() => main.Add(4, "4", "<", "void a.A.h()", "", true));
+
+            // Another thread's open call and pending argument keep their entry across the insert.
+            ThreadFlow other = flows["Thread-1"];
+            main.Add(5, "5", ">", "void a.A.f()", "", true);
+            main.Add(6, "6", ">", "void a.A.g()", "", true);
+            other.Add(7, "7", ">", "void a.B.h(int)", "", true);
+            other.SetArgumentValue(0, "9");
+            main.Add(8, "8", "<", "void a.A.f()", "", true);
+            other.Add(9, "9", "<", "void a.B.h(int)", "", true);
+            Assert.Equal("void a.B.h(int)", log[9].Value);
+            Assert.Equal("(9)", log[9].Arguments);
+            Assert.Equal(9, log.FindPairFor(11));
+            Assert.Equal(-1, flows.IndexOf("JThread9"));
+            Assert.Equal(-1, flows.IndexOf("JThread9"));
+        }
+
+        [Fact]
+        public void NegativeCutLimitKeepsTheBracketsEdge()
+        {
+            string reminder;
+            Assert.True(new BracketMatch(BracketPosition.Prefix, "ENTER", "EXIT", -2).Match("ENTER f()", "ENTER", out reminder));
+            Assert.Equal("ENT f()", reminder);
+            Assert.True(new BracketMatch(BracketPosition.Suffix, "ENTER", "EXIT", -2).Match("f() ENTER", "ENTER", out reminder));
+            Assert.Equal("f() TER", reminder);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.Data;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml;
 using JavaUtils.Assembler;
 using JavaUtils.Trace;
@@ -107,12 +108,18 @@ namespace JavaUtils.Tests
                 DataTable components = Xls.LoadTable(filter, "Components");
                 components.Select("Id = 'int demo.Main.square(int)'")[0]["Trace"] = "No";
                 Xls.SaveTable(components, filter);
+                DataTable links = Xls.LoadTable(filter, "Links");
+                links.Select("SourceId = 'void demo.Main.hit()' AND TargetId LIKE '%<synchronized>%'")[0]["Trace"] = "No";
+                Xls.SaveTable(links, filter);
 
-                Encoder.Trace(jar, false, true, false, false, new Filter(filter), false, null);
+                Encoder.Trace(jar, false, true, true, false, new Filter(filter), false, null);
                 string log = JavaProgram.Run("java", "-cp app.jar demo.Main", folder.Path);
                 Assert.DoesNotContain("square", log);
                 Assert.Contains(">long demo.Main.twice(long)", log);
                 Assert.Contains("result 9 42 ABC 3 2", log);
+                // hit's lock is off at both ends; await's and signal's are logged in pairs.
+                Assert.Equal(2, Regex.Matches(log, ">\\{\\w+\\}java.lang.Object java.lang.Object.<synchronized>").Count);
+                Assert.Equal(2, Regex.Matches(log, "<java.lang.Object java.lang.Object.<synchronized>").Count);
             }
         }
 
@@ -149,6 +156,8 @@ namespace JavaUtils.Tests
                 }
                 Assert.Equal("Word;ID\na;b;1F\nx;20\n", File.ReadAllText(folder["w.csv"]).Replace("\r", ""));
             }
+            using (WordList memory = new WordList())
+                Assert.Equal(1, memory.Add("x"));
         }
     }
 }

@@ -24,6 +24,12 @@ namespace Java.Assembler
         private const int CONSTANT_Double = 6;
         private const int CONSTANT_NameAndType = 12;
         private const int CONSTANT_Utf8 = 1;
+        private const int CONSTANT_MethodHandle = 15;
+        private const int CONSTANT_MethodType = 16;
+        private const int CONSTANT_Dynamic = 17;
+        private const int CONSTANT_InvokeDynamic = 18;
+        private const int CONSTANT_Module = 19;
+        private const int CONSTANT_Package = 20;
 
         /// <summary>
         /// Seeks to the given offset, reads one byte and leaves the position just after it; returns
@@ -100,6 +106,9 @@ namespace Java.Assembler
                             Skip(stream, 4);
                             break;
                         case CONSTANT_String:
+                        case CONSTANT_MethodType:
+                        case CONSTANT_Module:
+                        case CONSTANT_Package:
                             Skip(stream, 2);
                             break;
                         case CONSTANT_Integer:
@@ -114,7 +123,12 @@ namespace Java.Assembler
                             i++;
                             break;
                         case CONSTANT_NameAndType:
+                        case CONSTANT_Dynamic:
+                        case CONSTANT_InvokeDynamic:
                             Skip(stream, 4);
+                            break;
+                        case CONSTANT_MethodHandle:
+                            Skip(stream, 3);
                             break;
                         case CONSTANT_Utf8:
                             // The offset of the tag is recorded before the length is read, because

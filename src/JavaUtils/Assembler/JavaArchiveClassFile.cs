@@ -320,6 +320,7 @@ namespace JavaUtils.Assembler
             {
                 _archive.Compiler.Compile(_code.ToString(), _temporaryFileName);
                 _code = null;
+                _name = null;
                 this.Modified = false;
             }
         }

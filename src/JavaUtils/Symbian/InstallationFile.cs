@@ -166,6 +166,7 @@ namespace JavaUtils.Symbian
 				dumpSis.StartInfo.CreateNoWindow = true;
 				// Any text on the tool's standard error is treated as failure.
 				string result = ProcessHelper.RunWithErrorOutput(dumpSis).Trim();
+				dumpSis.Dispose();
 				if (!String.IsNullOrEmpty(result))
 				{
 					throw new Exception(result);

@@ -605,14 +605,14 @@ namespace JavaUtils.Trace
     {
       JavaUtils.Progress.Open();
 
-      // The log is read twice: once to count lines and fill the preview, then again for parsing.
-      // The reader is recreated between passes.
-      StreamReader logFile = System.Text.FileStream.CreateReader(logFileName) as StreamReader;
       string localWordListFile = Path.Combine(Path.GetDirectoryName(logFileName), WordListFile);
       if (File.Exists(localWordListFile))
         words = new WordList(localWordListFile);
       else
         words = new WordList(Java.Configuration.GetFullPath(WordListFile));
+      // The log is read twice: once to count lines and fill the preview, then again for parsing.
+      // The reader is recreated between passes.
+      StreamReader logFile = System.Text.FileStream.CreateReader(logFileName) as StreamReader;
       try
       {
         Log normalLog = new Log();
@@ -673,7 +673,8 @@ namespace JavaUtils.Trace
           LogOpen(dataFileName, result, outputFormat == OutputFormats.PlainLog, converter.UseRelativeTime);
         }
         int lineNo = 0;
-        bool subroutineCalled = false;
+        // The threads whose last call was excluded.
+        HashSet<ThreadFlow> subroutineCalled = new HashSet<ThreadFlow>();
         while ((line = logFile.ReadLine()) != null)
         {
           // Translation runs before trimming and the empty-line check, because the installer
@@ -743,13 +744,13 @@ namespace JavaUtils.Trace
                 string descriptor = DecodeWord(line.Substring(markPos + 1).Trim());
 
                 bool isSubroutine = (marker == ">") || (marker == "<");
-                // An excluded call is skipped entirely. Clearing the return value and setting
-                // subroutineCalled stops the "=" lines that follow from attaching arguments to the
-                // previous call.
+                // An excluded call is skipped entirely. Clearing the return value and marking the
+                // thread in subroutineCalled stops its "=" lines that follow from attaching
+                // arguments to its previous call.
                 if (isSubroutine && BlockDescriptor(descriptor, exclude, false))
                 {
                   thread.SetReturnValue(null);
-                  subroutineCalled = true;
+                  subroutineCalled.Add(thread);
 
                   Log(lineNo, "skipped - " + line);
                   break;
@@ -765,7 +766,7 @@ namespace JavaUtils.Trace
                       if (argumentIndex < 0)
                         thread.SetReturnValue(valueBuffer);
                       else
-                        if (!subroutineCalled)
+                        if (!subroutineCalled.Contains(thread))
                           thread.SetArgumentValue(argumentIndex, valueBuffer);
                     }
                     break;
@@ -813,7 +814,7 @@ namespace JavaUtils.Trace
                   case ">":
                   case "<":
                     {
-                      subroutineCalled = false;
+                      subroutineCalled.Remove(thread);
                       // "{tag}" before the method name carries an object id that becomes the Tag
                       // column. The remaining name can again be a "#" word reference.
                       if (descriptor.StartsWith("{"))
@@ -1271,6 +1272,7 @@ namespace JavaUtils.Trace
       {
         words.Dispose(); words = null;
         logFile.Dispose();
+        LogClose();
       }
 
       JavaUtils.Progress.Close();

@@ -531,13 +531,13 @@ namespace JavaUtils.Trace
       // Only an archive that had a descriptor before the run is preverified afterwards.
       bool modified = (archive.Descriptor != null);
 
-      if (useWordList)
-      {
-        words = new WordList(Java.Configuration.GetFullPath(WordListFile));
-      }
-
       try
       {
+        if (useWordList)
+        {
+          words = new WordList(Java.Configuration.GetFullPath(WordListFile));
+        }
+
         Progress.Write("Add logging support");
         // trace.Log already being present means the archive was instrumented before; a second pass
         // would log twice.
@@ -1015,8 +1015,10 @@ namespace JavaUtils.Trace
                   )
                 );
 
-                // trace.Log.enter(Object, String);
-                if (logSynchronization)
+                // trace.Log.enter(Object, String); the filter decides as it did for the body's
+                // leave, with the same caller.
+                filter.SetCaller(synchronizedMethod.Method);
+                if (logSynchronization && filter.AcceptsCallTo(method))
                 {
                   at = stream.InjectAfter(
                     at,

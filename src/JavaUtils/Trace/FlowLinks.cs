@@ -55,7 +55,6 @@ namespace JavaUtils.Trace
       {
         return _cachedAddMethodResult;
       }
-      _cachedAddMethodValue = item.Value;
 
       switch (item.ContainsMethodName)
       {
@@ -139,6 +138,7 @@ namespace JavaUtils.Trace
         default:
           throw new NotImplementedException();
       }
+      _cachedAddMethodValue = item.Value;
 
       return _cachedAddMethodResult;
     }

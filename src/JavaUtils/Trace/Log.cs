@@ -63,6 +63,25 @@ namespace JavaUtils.Trace
 			_id = id;
 			_collapse = collapse;
 			_collectPaths = collectPaths;
+			_log.Inserted += Shift;
+		}
+
+		/// <summary>
+		/// Moves the log indexes this flow holds at or past an inserted entry up by one.
+		/// </summary>
+		private void Shift(int index)
+		{
+			if (_indexOfLastOpenedMethod >= index)
+			{
+				_indexOfLastOpenedMethod++;
+			}
+
+			int[] indexes = _indexstack.ToArray();
+			_indexstack.Clear();
+			for(int i = indexes.Length - 1; i >= 0; i--)
+			{
+				_indexstack.Push(indexes[i] >= index ? indexes[i] + 1 : indexes[i]);
+			}
 		}
 
                	public void SetReturnValue(string value)
@@ -507,6 +526,8 @@ namespace JavaUtils.Trace
 				}
 			}
 
+			_cachedFlowId = null;
+
 			return -1;
 		}
 
@@ -633,6 +654,8 @@ namespace JavaUtils.Trace
 			return Count - 1;
 		}
 
+		public event Action<int> Inserted;
+
 		public int InsertAfter(int index, string column, int id, int level, LogEntry.Kind flag, string value)
 		{
 			LogEntry entry = new LogEntry();
@@ -643,9 +666,14 @@ namespace JavaUtils.Trace
 			entry.Level = level;
 			entry.Flag = flag;
 			
-			// Inserting moves every later index up by one; indexes held elsewhere, such as on
-			// ThreadFlow's index stack, are not adjusted.
+			// Inserting moves every later index up by one; each ThreadFlow adjusts the indexes it
+			// holds through Inserted.
 			Insert(index + 1, entry);
+
+			if (Inserted != null)
+			{
+				Inserted(index + 1);
+			}
 
 			return index + 1;
 		}
@@ -750,14 +778,13 @@ namespace JavaUtils.Trace
 				HashAlgorithm md5 = new MD5CryptoServiceProvider();
 
 				byte[] result = md5.ComputeHash(input);
+				md5.Dispose();
 
 				string s = "";
 
 				for(int j=0; j < result.Length;j++)
 				{
-					// Bytes are written without zero padding, so the hex string's length varies
-					// and distinct digests can produce the same text.
-					s += result[j].ToString("x");
+					s += result[j].ToString("x2");
 				}
 				return sentenceCount.ToString() + "." + s;
 			}
@@ -965,12 +992,12 @@ namespace JavaUtils.Trace
                 }
 
                 /// <summary>
-                /// Writes the file back only when words were added. The finalizer also calls this,
-                /// so an undisposed list writes from the finalizer thread.
+                /// Writes the file back only when words were added to a list that has a file. The
+                /// finalizer also calls this, so an undisposed list writes from the finalizer thread.
                 /// </summary>
                 private void Close()
                 {
-                        if (Modified)
+                        if (Modified && _fileName != null)
                         {
                                 TextWriter stream = new StreamWriter(_fileName, false);
                                 try

@@ -758,6 +758,9 @@ namespace Java.Assembler.ASM
             settings.Indent = true;
             settings.Encoding = Encoding.Unicode;
             settings.NewLineChars = "\r\n";
+            // The children of the root are written as a fragment, since there may be several.
+            if (excludeHeader)
+                settings.ConformanceLevel = ConformanceLevel.Fragment;
             XmlWriter writer = XmlWriter.Create(result, settings);
             try
             {

@@ -93,13 +93,13 @@ namespace JavaUtils.Trace.Native
       int bracketLength = bracket.Length;
       int cutBracketLength = 0;
       // A positive limit keeps only the first limit characters as the bracket. A negative limit
-      // keeps length+limit characters of the bracket's own text in the reminder; a 5-character
-      // bracket with limit -2 keeps 3.
+      // keeps length+limit characters of the bracket's own text, those at the token's edge, in
+      // the reminder; a 5-character bracket with limit -2 keeps 3.
       if (_codeCutLimit > 0 && bracketLength > _codeCutLimit)
       {
         bracketLength = _codeCutLimit;
       }
-      else if (_codeCutLimit < 0 && (bracketLength + _codeCutLimit) >= 0)
+      else if (_codeCutLimit < 0 && (bracketLength + _codeCutLimit) > 0)
       {
         cutBracketLength = bracketLength + _codeCutLimit;
         bracketLength = 0;
@@ -128,7 +128,18 @@ namespace JavaUtils.Trace.Native
         case BracketPosition.Suffix:
           if (token.EndsWith(bracket))
           {
-            reminder = token.Substring(0, token.Length - bracketLength).Trim();
+            if (cutBracketLength > 0)
+            {
+              reminder = (
+                token.Substring(0, token.Length - bracket.Length).Trim() +
+                " " +
+                token.Substring(token.Length - cutBracketLength).Trim()
+              ).Trim();
+            }
+            else
+            {
+              reminder = token.Substring(0, token.Length - bracketLength).Trim();
+            }
             // A dash left before a suffix bracket is removed along with it.
             if (reminder.EndsWith("-"))
             {

@@ -285,6 +285,7 @@ namespace JavaUtils.Trace.Native {
 				p.StartInfo.CreateNoWindow = true;
 
 				ProcessHelper.RunWithErrorOutput(p);
+				p.Dispose();
 
 				if (File.Exists(tempFile))
 				{
