@@ -104,7 +104,7 @@ namespace Java
             string[] items = Directory.GetFiles(sourceFolder, fileMask, SearchOption.AllDirectories);
             foreach (string item in items)
             {
-                string relativePath = PathBuilder.GetRelativePath(sourceFolder, item);
+                string relativePath = Path.GetRelativePath(sourceFolder, item);
                 try
                 {
                     // Creates the subfolder first because File.Copy does not create missing

@@ -196,7 +196,7 @@ namespace JavaUtils.Symbian
 
 		public string TemporaryNameToCompressedName(string fileName)
 		{
-			string relativeName = PathBuilder.GetRelativePath(_folder, fileName);
+			string relativeName = Path.GetRelativePath(_folder, fileName);
 			string upperName = relativeName.ToUpper();
 			// Files not listed in the package keep their path relative to the extraction folder.
 			if (_names.ContainsKey(upperName))

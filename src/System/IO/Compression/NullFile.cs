@@ -40,7 +40,7 @@ namespace System.IO.Compression
 
 		public string TemporaryNameToCompressedName(string fileName)
 		{
-			return PathBuilder.GetRelativePath(_folder, fileName);
+			return Path.GetRelativePath(_folder, fileName);
 		}
 
 		public string CreateFile(string fileName)
