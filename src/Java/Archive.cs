@@ -189,7 +189,7 @@ namespace Java
                         // A failed copy leaves no object to dispose; dropping the handle here
                         // keeps the finalizer from clearing the source and copying the partial
                         // mirror back.
-                        ((IDisposable)_handle).Dispose();
+                        _handle.Dispose();
                         _handle = null;
                         throw;
                     }
@@ -255,7 +255,7 @@ namespace Java
                 }
                 finally
                 {
-                    ((IDisposable)_handle).Dispose();
+                    _handle.Dispose();
                     _handle = null;
                 }
             }

@@ -754,7 +754,7 @@ namespace JavaUtils {
 			if((IsHierarchyPackage(item.From) == true && IsHierarchyPackage(item.To) == true) ||
 			   (IsHierarchyPackage(item.From) == true && IsHierarchyClass(item.To) == true) ||
 			   (IsHierarchyClass(item.From) == true && IsHierarchyPackage(item.To) == true)) {
-				Graph.EdgeDescriptor edge = new Graph.EdgeDescriptor((string)null, GetDescription(item), url);
+				Graph.EdgeDescriptor edge = new Graph.EdgeDescriptor(null, GetDescription(item), url);
 				edge.Directed = false;
 				return edge;
 			}
@@ -762,7 +762,7 @@ namespace JavaUtils {
 		}
 
 		Graph.EdgeDescriptor CreateEdge() {
-			Graph.EdgeDescriptor edge = new Graph.EdgeDescriptor((string)null);
+			Graph.EdgeDescriptor edge = new Graph.EdgeDescriptor(null);
 			edge.Directed = false;
 			return edge;
 		}
@@ -954,7 +954,7 @@ namespace JavaUtils {
 						graph.Add(
 							CreateNode(context, link.From, drillDown),
 							CreateNode(context, link.To, drillDown),
-							CreateEdge((string)null, link, DrillDownUrl(link, drillDown)));
+							CreateEdge(null, link, DrillDownUrl(link, drillDown)));
 					} else {
 						graph.Add(
 							CreateNode(context, link.From, drillDown),

@@ -223,7 +223,7 @@ namespace JavaUtils.Trace
           int binSum = 0;
           for (int i = 0; i < length; i++)
           {
-            if (buffer[i] > (byte)127) /* ASCII codes above it are extended character sets that can be represented as is */
+            if (buffer[i] > 127) /* ASCII codes above it are extended character sets that can be represented as is */
             {
               binSum++;
               // Up to three bytes above 127 are tolerated; a fourth marks the file as binary.
@@ -233,16 +233,16 @@ namespace JavaUtils.Trace
               continue;
             }
 
-            if (buffer[i] < (byte)32) /* ASCII control chars from 0 to 31 can show up in binary files only */
+            if (buffer[i] < 32) /* ASCII control chars from 0 to 31 can show up in binary files only */
             {
               // Tab, LF, FF and CR are the only control bytes accepted in text. Any other byte
               // below 32 marks the file as binary.
               switch (buffer[i])
               {
-                case (byte)9: /* tabulation */
-                case (byte)10: /* line feed */
-                case (byte)12: /* form feed */
-                case (byte)13: /* return */
+                case 9: /* tabulation */
+                case 10: /* line feed */
+                case 12: /* form feed */
+                case 13: /* return */
                   continue;
               }
               return true;
@@ -384,7 +384,7 @@ namespace JavaUtils.Trace
       // The date only anchors the time of day. Durations of 24 h or more wrap around in the "HH"
       // output.
       DateTime t = new DateTime(2000, 1, 1, 0, 0, 0);
-      t = t.AddMilliseconds((double)ms);
+      t = t.AddMilliseconds(ms);
       return t.ToString("HH:mm:ss,fff");
     } // MilisecondsToString
 
@@ -612,7 +612,7 @@ namespace JavaUtils.Trace
         words = new WordList(Java.Configuration.GetFullPath(WordListFile));
       // The log is read twice: once to count lines and fill the preview, then again for parsing.
       // The reader is recreated between passes.
-      StreamReader logFile = System.Text.FileStream.CreateReader(logFileName) as StreamReader;
+      StreamReader logFile = System.Text.FileStream.CreateReader(logFileName);
       try
       {
         Log normalLog = new Log();
@@ -646,7 +646,7 @@ namespace JavaUtils.Trace
           lineCount++;
         }
         logFile.Dispose();
-        logFile = System.Text.FileStream.CreateReader(logFileName) as StreamReader;
+        logFile = System.Text.FileStream.CreateReader(logFileName);
 
         normalLog.Capacity = lineCount;
 
@@ -1189,7 +1189,7 @@ namespace JavaUtils.Trace
           }
           finally
           {
-            ((IDisposable)csv).Dispose();
+            csv.Dispose();
             // The in-memory log is released before the slow save so its memory is freed early.
             normalLog.Clear(); normalLog = null;
             log.Clear(); log = null;

@@ -12,7 +12,7 @@ namespace JavaUtils.Trace.Native
     public void Add(BracketPosition position, string enterCode, string exitCode, int codeCutLimit)
     {
       Add(new BracketMatch(position, enterCode, exitCode, codeCutLimit));
-      this.Sort(this as IComparer<BracketMatch>);
+      this.Sort(this);
     }
 
     public int Compare(BracketMatch x, BracketMatch y)
