@@ -161,8 +161,7 @@ namespace JavaUtils {
 		XRefLink LinkPackages(XRefNode sourceClass, XRefNode targetClass) {
 			XRefNode sourceParent = AddClassContainer(sourceClass);
 			XRefNode targetParent = AddClassContainer(targetClass);
-			XRefLink link = _links.Add(sourceParent, targetParent, XRefLink.LinkKinds.PackageToPackageCall, true);
-			return link;
+			return _links.Add(sourceParent, targetParent, XRefLink.LinkKinds.PackageToPackageCall, true);
 		}
 
 		XRefLink LinkClasses(XRefNode sourceMethod, XRefNode targetMethod) {
@@ -316,8 +315,7 @@ namespace JavaUtils {
 				}
 			}
 
-			int nextNodeOffset = offset + Count;
-			return nextNodeOffset;
+			return offset + Count;
 		}
 
 		public int OffsetLinkIndexes(int offset) {

@@ -420,8 +420,7 @@ namespace JavaUtils.Assembler
             {
                 if (_code != null)
                 {
-                    string name = Code.Root.SelectSingleNode("class").Attributes["name"].Value;
-                    return name;
+                    return Code.Root.SelectSingleNode("class").Attributes["name"].Value;
                 }
                 if (string.IsNullOrEmpty(_name))
                 {

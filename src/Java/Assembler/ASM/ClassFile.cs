@@ -48,8 +48,7 @@ namespace Java.Assembler.ASM
         /// </summary>
         public static XmlNode CreateNode(XmlNode template, string nodeName)
         {
-            XmlNode result = template.OwnerDocument.CreateElement(nodeName);
-            return result;
+            return template.OwnerDocument.CreateElement(nodeName);
         }
 
         /// <summary>
@@ -76,8 +75,7 @@ namespace Java.Assembler.ASM
         {
             // Trailing line breaks are dropped so the comment closes on the same line when
             // indented.
-            XmlNode result = template.OwnerDocument.CreateComment(value.TrimEnd('\r', '\n'));
-            return result;
+            return template.OwnerDocument.CreateComment(value.TrimEnd('\r', '\n'));
         }
 
         protected static void Replace(XmlNode oldNode, string newNodeName)
