@@ -524,13 +524,13 @@ namespace Java.Assembler.ASM
 
                     int intValue;
                     if (type == "java.lang.Integer" && int.TryParse(cst, out intValue))
-                        if (intValue >= -128 && intValue <= 127)
+                        if (intValue >= sbyte.MinValue && intValue <= sbyte.MaxValue)
                             Replace(node, "BIPUSH", new string[]
                             {
                                 "value", cst
                             });
                         else
-                            if (intValue >= -32768 && intValue <= 32767)
+                            if (intValue >= short.MinValue && intValue <= short.MaxValue)
                                 Replace(node, "SIPUSH", new string[]
                                 {
                                     "value", cst

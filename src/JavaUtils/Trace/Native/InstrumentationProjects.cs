@@ -411,7 +411,7 @@ namespace JavaUtils.Trace.Native {
 		else
 		{
 			// The last module runs up to 0xffffffff, so any higher address falls inside it.
-			this[index].ImageSize = 0xffffffff - this[index].ImageBase;
+			this[index].ImageSize = uint.MaxValue - this[index].ImageBase;
 		}
 	}
 
