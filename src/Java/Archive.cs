@@ -112,15 +112,15 @@ namespace Java
                     Directory.CreateDirectory(Path.Combine(targetFolder, Path.GetDirectoryName(relativePath)));
                     File.Copy(Path.Combine(sourceFolder, relativePath), Path.Combine(targetFolder, relativePath), true);
                 }
-                catch (Exception e2)
+                catch (Exception e)
                 {
                     if (string.IsNullOrEmpty(error))
                     {
-                        error = e2.Message;
+                        error = e.Message;
                     }
                     else
                     {
-                        error += "\n" + e2.Message;
+                        error += "\n" + e.Message;
                     }
                 }
             }

@@ -90,9 +90,9 @@ namespace JavaUtils
 				DoClear();
 				// Remaining count, not the current one: with _max 10 and _current 3 the line reads
 				// "7: message". At zero or below only ": message" is shown.
-				int y = _max - _current;
+				int remaining = _max - _current;
 				string text;
-				if (y <= 0)
+				if (remaining <= 0)
 				{
 					text = String.Format(": {0}", _lastMessage);
 				}

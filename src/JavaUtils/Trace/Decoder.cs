@@ -658,19 +658,19 @@ namespace JavaUtils.Trace
         JavaUtils.Progress.Write("Build table");
         JavaUtils.Progress.SetRange(lineCount);
         bool simplifiedLog = (outputFormat == OutputFormats.Log) || (outputFormat == OutputFormats.PlainLog);
-        int result;
+        int numberOfIdDigits;
         if (simplifiedLog)
         {
           // This counts the decimal digits of lineCount so IDs in the log align. For example,
           // 12,345 lines gives width 5.
           int n = 10;
-          result = 1;
+          numberOfIdDigits = 1;
           while (lineCount >= n)
           {
-            result++;
+            numberOfIdDigits++;
             n *= 10;
           }
-          LogOpen(dataFileName, result, outputFormat == OutputFormats.PlainLog, converter.UseRelativeTime);
+          LogOpen(dataFileName, numberOfIdDigits, outputFormat == OutputFormats.PlainLog, converter.UseRelativeTime);
         }
         int lineNo = 0;
         // The threads whose last call was excluded.
@@ -708,14 +708,14 @@ namespace JavaUtils.Trace
                 }
                 string marker = line.Substring(markPos, 1);
                 string threadName = line.Substring(0, markPos).Trim();
-                int x1 = threadName.IndexOf(":");
+                int colon = threadName.IndexOf(":");
                 string timeStamp;
-                if (x1 < 0)
+                if (colon < 0)
                   timeStamp = null;
                 else
                 {
-                  timeStamp = threadName.Substring(0, x1);
-                  threadName = threadName.Substring(x1 + 1);
+                  timeStamp = threadName.Substring(0, colon);
+                  threadName = threadName.Substring(colon + 1);
                 }
 
                 /* compatibility */
@@ -846,8 +846,8 @@ namespace JavaUtils.Trace
               }
               while (false);
             }
-            catch (Exception E)
-            { throw new Exception(string.Format("At line {0}: {1}", lineNo, E.Message)); }
+            catch (Exception e)
+            { throw new Exception(string.Format("At line {0}: {1}", lineNo, e.Message)); }
         } // while
         JavaUtils.Progress.StepAll();
         // Compare logs are written during the scan, so nothing after this point applies to them.
@@ -997,13 +997,13 @@ namespace JavaUtils.Trace
           Dictionary<string, int> threadIndents = new Dictionary<string, int>();
           // This holds one EntryBlock per thread column, keyed by the column name with dashes
           // removed, matching ColumnName(entry.Column) below.
-          Dictionary<string, EntryBlock> lastClosedTimerStamp = new Dictionary<string, EntryBlock>();
+          Dictionary<string, EntryBlock> entryBlocks = new Dictionary<string, EntryBlock>();
           for (int i = 0; i < log.Count; i++)
           {
             DataColumn threadColumn = new DataColumn();
             threadColumn.ColumnName = ColumnName(log[i].ID);
             threadIndents.Add(threadColumn.ColumnName, 0);
-            lastClosedTimerStamp.Add(threadColumn.ColumnName, new EntryBlock(log[i]));
+            entryBlocks.Add(threadColumn.ColumnName, new EntryBlock(log[i]));
             threadColumn.DataType = typeof(string);
             xlsTable.Columns.Add(threadColumn);
           }
@@ -1035,32 +1035,32 @@ namespace JavaUtils.Trace
               LogEntry entry = normalLog[i];
 
               string threadColumn = ColumnName(entry.Column);
-              EntryBlock timestampBlock = lastClosedTimerStamp[threadColumn];
+              EntryBlock entryBlock = entryBlocks[threadColumn];
               // While an excluded internal block is open, rows of that thread are dropped. The
               // block closes only on the Exit whose level and value match its Enter, and that Exit
               // row is still written.
-              if (timestampBlock.Active)
+              if (entryBlock.Active)
               {
-                if (entry.Level == timestampBlock.Level
-                  && entry.Value == timestampBlock.Value
+                if (entry.Level == entryBlock.Level
+                  && entry.Value == entryBlock.Value
                   && entry.Flag == LogEntry.Kind.Exit
                   )
-                  timestampBlock.Active = false;
+                  entryBlock.Active = false;
                 else
                   continue;
               }
 
               if (entry.Flag == LogEntry.Kind.Enter && BlockDescriptor(entry.Value, exclude, true))
               {
-                timestampBlock.Level = entry.Level;
-                timestampBlock.Value = entry.Value;
+                entryBlock.Level = entry.Level;
+                entryBlock.Value = entry.Value;
               }
 
               // Before a thread's first row, a synthetic "SetThreadName" row is written carrying
               // the thread name. Its number is entry.ID - 1 so it sorts just before that entry.
-              if (!timestampBlock.Initialized)
+              if (!entryBlock.Initialized)
               {
-                timestampBlock.Initialized = true;
+                entryBlock.Initialized = true;
                 // fill a new row
                 xlsRow.ItemArray = emptyRow;
                 xlsRow[noColumn] = entry.ID - 1;
@@ -1069,7 +1069,7 @@ namespace JavaUtils.Trace
                 else
                   xlsRow[stampColumn] = MilisecondsToExcelTime(entry.Stamp);
                 xlsRow[threadNameColumn] = threadColumn;
-                string s = timestampBlock.Flow.Name;
+                string s = entryBlock.Flow.Name;
                 if (s.StartsWith("Thread-x"))
                   s = s.Remove(0, "Thread-x".Length);
                 xlsRow[tagColumn] = "(\"" + s + "\")";
@@ -1116,10 +1116,10 @@ namespace JavaUtils.Trace
               else
                 xlsRow[tagColumn] = entry.Arguments;
               xlsRow[threadNameColumn] = threadColumn;
-              // Text up to the first space is dropped; with no space, x1 is -1 and the whole value
-              // is kept.
-              int x1 = entry.Value.IndexOf(" ");
-              string value = entry.Value.Substring(x1 + 1);
+              // Text up to the first space is dropped; with no space, IndexOf gives -1 and the whole
+              // value is kept.
+              int space = entry.Value.IndexOf(" ");
+              string value = entry.Value.Substring(space + 1);
 
               string threadText;
 

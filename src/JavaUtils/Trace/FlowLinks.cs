@@ -85,43 +85,43 @@ namespace JavaUtils.Trace
           );
           break;
         case LogEntry.MethodName.OtherButTyped:
-          string className2;
-          string name2;
-          string result;
+          string nativeClassName;
+          string nativeName;
+          string nativeSignature;
 
           // Native names of the form "ret Ns::Cls::fn(args)" become class "<native>.Ns.Cls",
           // method "fn" and signature "ret (...)". Without a dot the method name is "_".
           string value = item.Value.Replace("::", ".");
           // Assumes the value contains a space between the return type and the name.
           int spaceSeparator = value.IndexOf(" ");
-          result = value.Substring(0, spaceSeparator);
+          nativeSignature = value.Substring(0, spaceSeparator);
           value = value.Substring(spaceSeparator + 1);
           int lpar = value.IndexOf("(");
           if (lpar < 0)
           {
-            result += " (...)";
+            nativeSignature += " (...)";
           }
           else
           {
-            result += " (...)";
+            nativeSignature += " (...)";
             value = value.Substring(0, lpar);
           }
           int dotSeparator = value.LastIndexOf(".");
           if (dotSeparator < 0)
           {
-            className2 = "<native>." + value;
-            name2 = "_";
+            nativeClassName = "<native>." + value;
+            nativeName = "_";
           }
           else
           {
-            className2 = "<native>." + value.Substring(0, dotSeparator);
-            name2 = value.Substring(dotSeparator + 1);
+            nativeClassName = "<native>." + value.Substring(0, dotSeparator);
+            nativeName = value.Substring(dotSeparator + 1);
           }
 
           _cachedAddMethodResult = this.Add(
-            className2,
-            name2,
-            result,
+            nativeClassName,
+            nativeName,
+            nativeSignature,
             XRefNode.ItemKinds.Method,
             XRefNode.Locations.Any
           );

@@ -146,11 +146,11 @@ namespace JavaUtils.Trace
 		/// </summary>
 		private void AddMethod(string id)
 		{
-			int e;
+			int count;
 
-			if (_counters.TryGetValue(id, out e))
+			if (_counters.TryGetValue(id, out count))
 			{
-				_counters[id] = e+1;
+				_counters[id] = count+1;
 			}
 			else
 			{

@@ -548,9 +548,9 @@ namespace Java.Assembler.ASM
                     char c = value[index];
                     if (c == '\\')
                     {
-                        char c1 = value[index + 1];
+                        char escaped = value[index + 1];
                         index += 2;
-                        switch (c1)
+                        switch (escaped)
                         {
                             case '\\':
                                 result.Append(@"\\");
