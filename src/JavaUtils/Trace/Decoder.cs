@@ -853,7 +853,6 @@ namespace JavaUtils.Trace
         // Compare logs are written during the scan, so nothing after this point applies to them.
         if (simplifiedLog)
         {
-          LogClose();
           return;
         }
         JavaUtils.Progress.Write("Calculate summaries");
